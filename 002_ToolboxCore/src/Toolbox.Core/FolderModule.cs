@@ -1,0 +1,3 @@
+namespace Toolbox.Core;
+
+public sealed record MoveProposal(string Source, string Destination, string? Issue = null);
