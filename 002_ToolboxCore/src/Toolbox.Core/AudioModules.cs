@@ -1,3 +1,4 @@
+using System.Buffers.Binary;
 using System.Globalization;
 
 namespace Toolbox.Core;
@@ -211,3 +212,107 @@ public static class AudioModulesSmoke
             throw new InvalidDataException("Mix A/B is still installed.");
     }
 }
+
+/// <summary>Interleaved floating-point samples of one loop or bounce, as read from a PCM WAV file.</summary>
+public sealed class LoopAudio(int rate, int channels, float[] samples)
+{
+    public int Rate { get; } = rate;
+    public int Channels { get; } = channels;
+    public int Frames => samples.Length / Channels;
+    public double Seconds => Frames / (double)Rate;
+
+    public static LoopAudio Read(string wavPath)
+    {
+        if (!File.Exists(wavPath)) throw new FileNotFoundException("Choose a WAV file that exists.");
+        var bytes = File.ReadAllBytes(wavPath);
+        if (bytes.Length < 12 || !bytes.AsSpan(0, 4).SequenceEqual("RIFF"u8) || !bytes.AsSpan(8, 4).SequenceEqual("WAVE"u8))
+            throw new InvalidDataException("Choose a PCM WAV file.");
+        int format = 0, channels = 0, rate = 0, bits = 0;
+        for (var at = 12; at + 8 <= bytes.Length;)
+        {
+            var size = (int)Math.Min(BinaryPrimitives.ReadUInt32LittleEndian(bytes.AsSpan(at + 4)), (uint)(bytes.Length - at - 8));
+            var body = bytes.AsSpan(at + 8, size);
+            if (bytes.AsSpan(at, 4).SequenceEqual("fmt "u8) && size >= 16)
+            {
+                format = BinaryPrimitives.ReadUInt16LittleEndian(body);
+                channels = BinaryPrimitives.ReadUInt16LittleEndian(body[2..]);
+                rate = BinaryPrimitives.ReadInt32LittleEndian(body[4..]);
+                bits = BinaryPrimitives.ReadUInt16LittleEndian(body[14..]);
+                if (format == 0xFFFE && size >= 26) format = BinaryPrimitives.ReadUInt16LittleEndian(body[24..]);
+            }
+            else if (bytes.AsSpan(at, 4).SequenceEqual("data"u8) && format != 0)
+            {
+                if (channels is not (1 or 2) || rate <= 0) throw new InvalidDataException("Choose a mono or stereo WAV file.");
+                var width = (format, bits) switch
+                {
+                    (1, 16) => 2,
+                    (1, 24) => 3,
+                    (3, 32) => 4,
+                    _ => throw new InvalidDataException("Choose a 16-bit or 24-bit PCM or a 32-bit float WAV file.")
+                };
+                var data = new float[size / (width * channels) * channels];
+                for (var i = 0; i < data.Length; i++)
+                {
+                    var sample = body.Slice(i * width, width);
+                    data[i] = width switch
+                    {
+                        2 => BinaryPrimitives.ReadInt16LittleEndian(sample) / 32768f,
+                        3 => ((sample[0] | sample[1] << 8 | sample[2] << 16) << 8 >> 8) / 8388608f,
+                        _ => BinaryPrimitives.ReadSingleLittleEndian(sample)
+                    };
+                }
+                return new LoopAudio(rate, channels, data);
+            }
+            at += 8 + size + (size & 1);
+        }
+        throw new InvalidDataException("Choose a PCM WAV file.");
+    }
+
+    public AudioLevel Measure(int start, int frames)
+    {
+        var (first, end) = Range(start, frames);
+        double peak = 0, power = 0, change = 0;
+        for (var i = first * Channels; i < end * Channels; i++)
+        {
+            peak = Math.Max(peak, Math.Abs(samples[i]));
+            power += samples[i] * (double)samples[i];
+            var step = i >= (first + 1) * Channels ? samples[i] - (double)samples[i - Channels] : 0;
+            change += step * step;
+        }
+        var count = (end - first) * Channels;
+        var rms = count == 0 ? 0 : Math.Sqrt(power / count);
+        var changeRms = count <= Channels ? 0 : Math.Sqrt(change / (count - Channels));
+        return new AudioLevel(peak, rms, rms == 0 ? 0 : Math.Min(1, changeRms / rms / 2));
+    }
+
+    public byte[] Clip(int start, int frames, double gain = 1)
+    {
+        var (first, end) = Range(start, frames);
+        var count = (end - first) * Channels;
+        var wav = new byte[44 + count * 2];
+        var header = wav.AsSpan();
+        "RIFF"u8.CopyTo(header);
+        BinaryPrimitives.WriteInt32LittleEndian(header[4..], 36 + count * 2);
+        "WAVEfmt "u8.CopyTo(header[8..]);
+        BinaryPrimitives.WriteInt32LittleEndian(header[16..], 16);
+        BinaryPrimitives.WriteInt16LittleEndian(header[20..], 1);
+        BinaryPrimitives.WriteInt16LittleEndian(header[22..], (short)Channels);
+        BinaryPrimitives.WriteInt32LittleEndian(header[24..], Rate);
+        BinaryPrimitives.WriteInt32LittleEndian(header[28..], Rate * Channels * 2);
+        BinaryPrimitives.WriteInt16LittleEndian(header[32..], (short)(Channels * 2));
+        BinaryPrimitives.WriteInt16LittleEndian(header[34..], 16);
+        "data"u8.CopyTo(header[36..]);
+        BinaryPrimitives.WriteInt32LittleEndian(header[40..], count * 2);
+        for (var i = 0; i < count; i++)
+            BinaryPrimitives.WriteInt16LittleEndian(header[(44 + i * 2)..], (short)Math.Round(Math.Clamp(samples[first * Channels + i] * gain, -1, 1) * 32767));
+        return wav;
+    }
+
+    private (int First, int End) Range(int start, int frames)
+    {
+        var first = Math.Clamp(start, 0, Frames);
+        return (first, (int)Math.Clamp((long)start + frames, first, Frames));
+    }
+}
+
+public readonly record struct AudioLevel(double Peak, double Rms, double Bright);

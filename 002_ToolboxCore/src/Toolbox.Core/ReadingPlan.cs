@@ -16,6 +16,10 @@ public sealed record ReadingPlanResult(
         (Shortfall > 0 ? $"\n\nUnscheduled — pages {LastPageRead + Assigned + 1}–{TotalPages}." : "") + "\n";
 }
 
+public sealed record ReadingDay(string Label, int Cap, int Pages, int? FirstPage, int? LastPage) {
+    public string Assignment => Pages == 0 ? "rest day" : FirstPage == LastPage ? $"page {FirstPage}" : $"pages {FirstPage}–{LastPage}";
+}
+
 public static class ReadingPlan {
     public const string Id = "reading-plan-reflow";
     public const string DemoFile = "reading-plan-reflow-demo.txt";

@@ -3,6 +3,9 @@ using System.Text;
 
 namespace Toolbox.Core;
 
+/// <summary>A screenshot and the text the host recognised in it.</summary>
+public sealed record ImageEntry(string Path, string Text);
+
 public static class ScreenshotSearch {
     public static int Score(string query, string filename, string recognized) {
         var term = Normalize(query);

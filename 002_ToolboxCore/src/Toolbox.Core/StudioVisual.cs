@@ -5,6 +5,14 @@ using System.Linq;
 
 namespace Toolbox.Core;
 
+/// <summary>A labelled box in fractions of the screenshot's width and height.</summary>
+public sealed record VisualRegion(string Label, double X, double Y, double Width, double Height)
+{
+    public bool Inside => Width > 0 && Height > 0 && X >= 0 && Y >= 0 && X + Width <= 1 && Y + Height <= 1;
+}
+
+public sealed record RedlineNote(VisualRegion Region, string Note);
+
 public sealed record BrandAssessment(string Summary, IReadOnlyList<StudioRow> Rows, int Width, int Height, string Foreground, string Background)
 {
     /// <summary>Human-readable findings for the result pane and copyable report.</summary>

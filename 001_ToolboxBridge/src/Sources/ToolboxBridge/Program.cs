@@ -131,3 +131,7 @@ internal static class Program {
             catch (Exception error) when (error is IOException || error is UnauthorizedAccessException) { return (File: file.FullName, Hash: (string?)null); }
         }).Where(item => item.Hash != null).GroupBy(item => item.Hash).Where(matches => matches.Count() > 1).Select(matches => matches.Select(item => item.File).Order().ToArray())).ToArray();
 }
+
+internal sealed record BridgeRequest(string Command, string? Id, string? Path, string? Text, string? Pattern, string? Value, string? Replacement,
+    string[]? Paths, MoveProposal[]? Rows, string[]? Approved, VisualRegion[]? Regions, ImageEntry[]? Images,
+    bool RenameFirst, bool ReplacePreset, bool ReplaceSession);

@@ -2,6 +2,11 @@ namespace Toolbox.Core;
 using System.Runtime.CompilerServices;
 using System.Text;
 
+public sealed record AssetCredit(string Asset, string Creator, string License, string Source)
+{
+    public string[] Missing { get => new[] { (Name: "creator", Value: Creator), (Name: "license", Value: License) }.Where(required => string.IsNullOrWhiteSpace(required.Value)).Select(required => required.Name).ToArray(); }
+}
+
 public sealed record AttributionReview(
     IReadOnlyList<AssetCredit> Credits)
 {

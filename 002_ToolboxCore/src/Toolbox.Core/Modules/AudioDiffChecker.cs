@@ -22,7 +22,7 @@ public sealed record AudioReport(
     string Summary,
     IReadOnlyList<AudioDifference> Differences,
     byte[]? PreviewA,
-    byte[]? PreviewB,
+    byte[]? PreviewB = null,
     IReadOnlyList<AudioPreview>? RegionPreviews = null,
     double OffsetSeconds = 0)
 {
