@@ -71,31 +71,21 @@ public sealed class ReleaseTests {
 
     [Fact]
     public void RemoteCatalogAcceptsOnlyPublisherSignedIndexesAndPackages() {
-        var starter = Directory.CreateTempSubdirectory("toolbox-starter-").FullName;
-        try {
-            using ECDsa publisher = ECDsa.Create(ECCurve.NamedCurves.nistP256), stranger = ECDsa.Create(ECCurve.NamedCurves.nistP256);
-            File.WriteAllText(Path.Combine(starter, ModuleCatalog.PublisherKey), publisher.ExportSubjectPublicKeyInfoPem());
-            var remote = new RemoteCatalog(ModuleCatalog.FromStarterCatalog(Path.Combine(starter, "modules"), starter), new("https://example.com/index", ["packages.example.com"]));
-            static SignedPackage Sign(ECDsa key, object value) {
-                var bytes = JsonSerializer.SerializeToUtf8Bytes(value, LocalJson.Options);
-                return new(Convert.ToBase64String(bytes), Convert.ToBase64String(key.SignData(bytes, HashAlgorithmName.SHA256)));
-            }
-            static byte[] Package(ECDsa key) => JsonSerializer.SerializeToUtf8Bytes(Sign(key, new ModuleManifest("text-cleaner", "Text Cleaner", "1.1.0", [], [])), LocalJson.Options);
-            static CatalogEntry Entry(byte[] data, string host = "packages.example.com") => new("text-cleaner", "1.1.0", $"https://{host}/p", data.Length, Convert.ToHexString(SHA256.HashData(data)));
-            static string Refused(Action action) => Assert.Throws<InvalidDataException>(action).Message;
-            var forged = "The package signature does not match the trusted publisher.";
-            var data = Package(publisher);
-            var entry = Entry(data);
-            Assert.Equal(entry, remote.VerifyIndex(Sign(publisher, new CatalogIndex(2, [entry])), 2).Entries.Single());
-            Assert.Equal(JsonSerializer.Deserialize<SignedPackage>(data, LocalJson.Options), remote.VerifyPackage(entry, data));
-            Assert.Equal(forged, Refused(() => remote.VerifyIndex(Sign(stranger, new CatalogIndex(2, [entry])), 2)));
-            Assert.Equal("The signed catalog contains an invalid package entry.", Refused(() => remote.VerifyIndex(Sign(publisher, new CatalogIndex(2, [Entry(data, "example.net")])), 2)));
-            data[^2] ^= 1;
-            Assert.Equal("A catalog package did not match its signed hash.", Refused(() => remote.VerifyPackage(entry, data)));
-            var foreign = Package(stranger);
-            Assert.Equal(forged, Refused(() => remote.VerifyPackage(Entry(foreign), foreign)));
-        } finally {
-            Directory.Delete(starter, recursive: true);
-        }
+        using TestPublisher publisher = new(), stranger = new();
+        var remote = new RemoteCatalog(ModuleCatalog.FromStarterCatalog(Path.Combine(publisher.Starter, "modules"), publisher.Starter), new("https://example.com/index", ["packages.example.com"]));
+        static byte[] Package(TestPublisher key) => JsonSerializer.SerializeToUtf8Bytes(key.Sign(new ModuleManifest("text-cleaner", "Text Cleaner", "1.1.0", [], [])), LocalJson.Options);
+        static CatalogEntry Entry(byte[] data, string host = "packages.example.com") => new("text-cleaner", "1.1.0", $"https://{host}/p", data.Length, Convert.ToHexString(SHA256.HashData(data)));
+        static string Refused(Action action) => Assert.Throws<InvalidDataException>(action).Message;
+        var forged = "The package signature does not match the trusted publisher.";
+        var data = Package(publisher);
+        var entry = Entry(data);
+        Assert.Equal(entry, remote.VerifyIndex(publisher.Sign(new CatalogIndex(2, [entry])), 2).Entries.Single());
+        Assert.Equal(JsonSerializer.Deserialize<SignedPackage>(data, LocalJson.Options), remote.VerifyPackage(entry, data));
+        Assert.Equal(forged, Refused(() => remote.VerifyIndex(stranger.Sign(new CatalogIndex(2, [entry])), 2)));
+        Assert.Equal("The signed catalog contains an invalid package entry.", Refused(() => remote.VerifyIndex(publisher.Sign(new CatalogIndex(2, [Entry(data, "example.net")])), 2)));
+        data[^2] ^= 1;
+        Assert.Equal("A catalog package did not match its signed hash.", Refused(() => remote.VerifyPackage(entry, data)));
+        var foreign = Package(stranger);
+        Assert.Equal(forged, Refused(() => remote.VerifyPackage(Entry(foreign), foreign)));
     }
 }
