@@ -88,6 +88,8 @@ public sealed class FileJobTests : IDisposable {
         bridge.Install("folder-snapshot");
         var folder = Directory.CreateDirectory(Path.Combine(work, "folder")).FullName;
         var inventory = Path.Combine(work, "inventory.json");
+        var missing = Path.Combine(work, "missing");
+        Assert.Contains(missing, bridge.Error(new { command = "folder-snapshot-save", path = missing, value = inventory }));
         Make("folder/keep.txt"); Make("folder/edit.txt"); Make("folder/drop.txt");
         Assert.Equal(3, bridge.Ok(new { command = "folder-snapshot-save", path = folder, value = inventory }).GetInt32());
         Assert.Equal(3, bridge.Ok(new { command = "folder-snapshot-open", path = inventory }).GetInt32());

@@ -67,7 +67,7 @@ public static class FolderSnapshot
     static async Task<FolderInventory> CaptureAsync(string folder, string excluded,
         CancellationToken token) {
         var root = Path.GetFullPath(folder);
-        if ((new DirectoryInfo(root).Attributes & FileAttributes.ReparsePoint) != 0)
+        if ((File.GetAttributes(root) & FileAttributes.ReparsePoint) != 0)
             throw new ArgumentException("Choose the folder itself, rather than a symbolic link.");
         var skip = Path.GetFullPath(excluded);
         var comparison = OperatingSystem.IsWindows()

@@ -30,7 +30,7 @@ public sealed class RenamePresets(string root) {
         if (exists && !replace) throw new InvalidOperationException("Load the existing preset before updating it, or enter a different name.");
         if (replace && !exists) throw new InvalidOperationException("That preset was removed. Save it under a new name.");
         var preset = new RenamePreset(name, pattern, value, replacement);
-        if (!OperatingSystem.IsWindows()) Directory.CreateDirectory(directory, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        if (OperatingSystem.IsWindows()) Directory.CreateDirectory(directory); else Directory.CreateDirectory(directory, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
         LocalJson.Write(path, preset, replace);
         return preset;
     }

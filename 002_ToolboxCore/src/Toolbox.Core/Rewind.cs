@@ -98,7 +98,7 @@ public sealed class RewindSessions(string root) {
     public string Save(string name, string source, bool replace) {
         name = ValidateName(name); Rewind.Prepare(source); var path = SessionPath(name);
         if (replace) Open(name); else if (File.Exists(path)) throw new InvalidOperationException("Open the existing session before updating it, or enter a different name.");
-        if (!OperatingSystem.IsWindows()) Directory.CreateDirectory(directory, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        if (OperatingSystem.IsWindows()) Directory.CreateDirectory(directory); else Directory.CreateDirectory(directory, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
         LocalJson.Write(path, new RewindSession(name, source), replace);
         return name;
     }
