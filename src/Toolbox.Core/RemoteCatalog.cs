@@ -26,9 +26,8 @@ public sealed class RemoteCatalog(ModuleCatalog packages, CatalogChannel channel
     public SignedPackage VerifyPackage(CatalogEntry entry, ReadOnlySpan<byte> data) {
         if (data.Length != entry.Bytes || !Convert.ToHexString(SHA256.HashData(data)).Equals(entry.Sha256, StringComparison.OrdinalIgnoreCase))
             throw new InvalidDataException("A catalog package did not match its signed hash.");
-        var package = System.Text.Json.JsonSerializer.Deserialize<SignedPackage>(data, LocalJson.Options) is { } value
-            ? value
-            : throw new InvalidDataException("The catalog package is empty.");
+        var package = System.Text.Json.JsonSerializer.Deserialize<SignedPackage>(data, LocalJson.Options)
+            ?? throw new InvalidDataException("The catalog package is empty.");
         var verified = packages.Verify(package);
         if (verified.Id != entry.Id || verified.Version != entry.Version)
             throw new InvalidDataException("The package identity or version disagrees with the signed catalog.");

@@ -1,4 +1,3 @@
-using System.Collections;
 using System.Text;
 using System.Text.RegularExpressions;
 
@@ -106,7 +105,7 @@ public sealed class RewindSessions(string root) {
     public bool Delete(string name) { name = ValidateName(name); Open(name); File.Delete(SessionPath(name)); return true; }
 
     private string SessionPath(string name) {
-        var bytes = System.Text.Encoding.UTF8.GetBytes(name.ToUpperInvariant());
+        var bytes = Encoding.UTF8.GetBytes(name.ToUpperInvariant());
         return Path.Combine(directory, Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(bytes)) + ".json");
     }
 

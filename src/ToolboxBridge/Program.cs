@@ -1,13 +1,12 @@
 using System.Runtime.InteropServices;
 using System.Text.Json;
-using System.Text.Json.Serialization;
 using Toolbox.Core;
 
 internal static class Program {
     static async Task<int> Main(string[] args) {
         try {
             if (args is not [not null, not null]) throw new ArgumentException("Toolbox bridge requires a data and starter directory.");
-            BridgeRequest request = System.Text.Json.JsonSerializer.Deserialize<BridgeRequest>(Console.In.ReadToEnd(), LocalJson.Options) ?? throw new InvalidDataException("Bridge request was empty.");
+            BridgeRequest request = JsonSerializer.Deserialize<BridgeRequest>(Console.In.ReadToEnd(), LocalJson.Options) ?? throw new InvalidDataException("Bridge request was empty.");
             ModuleCatalog catalog = ModuleCatalog.FromStarterCatalog(Path.Combine(args[0], "modules"), args[1]);
             FileJobs files = new(Path.Combine(args[0], "file-journal"));
             RewindSessions rewindSessions = new(args[0]);
@@ -97,7 +96,7 @@ internal static class Program {
             MemoryReport Memory() => catalog.Installed("memory-check") == null ? throw new InvalidOperationException("Install Memory Check before checking a recall.") : MemoryCheck.Run(request.Text ?? "");
             SafeAreaReport Subtitles() {
                 if (catalog.Installed("subtitle-safe-area") == null) throw new InvalidOperationException("Install Subtitle Safe Area before checking subtitles.");
-                return request.Value == null ? SubtitleSafeArea.Run(request.Text ?? "", 1480) : int.TryParse(value.Trim(), System.Globalization.NumberStyles.None, System.Globalization.CultureInfo.InvariantCulture, out int limit) ? SubtitleSafeArea.Run(request.Text ?? "", limit) : throw new ArgumentException("Enter the caption bottom edge as a whole number of pixels.");
+                return request.Value == null ? SubtitleSafeArea.Run(request.Text ?? "", SubtitleSafeArea.DefaultBottomEdge) : int.TryParse(value.Trim(), System.Globalization.NumberStyles.None, System.Globalization.CultureInfo.InvariantCulture, out int limit) ? SubtitleSafeArea.Run(request.Text ?? "", limit) : throw new ArgumentException("Enter the caption bottom edge as a whole number of pixels.");
             }
             RewindRecap Rewind() => catalog.Installed("rewind") == null ? throw new InvalidOperationException("Install Rewind before building a recap.") : Toolbox.Core.Rewind.Run(request.Text ?? "");
             object Install(string? id, string? importedPath = null) {
@@ -109,10 +108,10 @@ internal static class Program {
                 catalog.Install(package, new HashSet<string>(request.Approved ?? [], StringComparer.Ordinal));
                 return verified;
             }
-            Console.Write(System.Text.Json.JsonSerializer.Serialize(new { ok = true, result }, LocalJson.Options));
+            Console.Write(JsonSerializer.Serialize(new { ok = true, result }, LocalJson.Options));
             return 0;
         } catch (Exception error) {
-            Console.Write(System.Text.Json.JsonSerializer.Serialize(new { ok = false, error = error.Message }, LocalJson.Options));
+            Console.Write(JsonSerializer.Serialize(new { ok = false, error = error.Message }, LocalJson.Options));
             return 1;
         }
     }
@@ -127,7 +126,7 @@ internal static class Program {
         .Select(path => new FileInfo(path)).Where(file => file.Exists && (file.Attributes & FileAttributes.ReparsePoint) == 0)
         .GroupBy(file => file.Length).Where(group => group.Count() > 1)
         .SelectMany(group => group.Select(file => {
-            try { using FileStream stream = new(file.FullName, FileMode.Open, FileAccess.Read, FileShare.Read); return (File: file.FullName, Hash: (string?)Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(stream))); }
+            try { using FileStream stream = new(file.FullName, FileMode.Open, FileAccess.Read, FileShare.Read); return (File: file.FullName, Hash: Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(stream))); }
             catch (Exception error) when (error is IOException || error is UnauthorizedAccessException) { return (File: file.FullName, Hash: (string?)null); }
         }).Where(item => item.Hash != null).GroupBy(item => item.Hash).Where(matches => matches.Count() > 1).Select(matches => matches.Select(item => item.File).Order().ToArray())).ToArray();
 }

@@ -1,5 +1,4 @@
 namespace Toolbox.Core;
-using System.Runtime.CompilerServices;
 using System.Text;
 
 public sealed record AssetCredit(string Asset, string Creator, string License, string Source)

@@ -1,5 +1,4 @@
 namespace Toolbox.Core;
-using System.Security.Cryptography;
 using System.Text;
 
 public sealed record AudioDifference(
