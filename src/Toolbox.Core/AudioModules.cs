@@ -38,8 +38,8 @@ public static class AudioModules
         if (onsets.Count >= 5)
         {
             var gaps = onsets.Zip(onsets.Skip(1)).Select(pair => (pair.Second - pair.First) / (double)audio.Rate).ToArray();
-            var bars = gaps.OrderBy(static gap => gap).ToArray();
-            var middle = bars[bars.Length / 2];
+            var sorted = gaps.OrderBy(static gap => gap).ToArray();
+            var middle = sorted[sorted.Length / 2];
             var bpm = 60 / middle;
             if (bpm is >= 60 and <= 190 && gaps.Count(gap => Math.Abs(gap - middle) < .045) >= gaps.Length * .72)
                 tempo = string.Create(CultureInfo.InvariantCulture, $"Recurring pulse around {bpm:F0} BPM. Check it against your session grid.");
@@ -100,7 +100,7 @@ public static class AudioModules
         if (Math.Max(sharedA.Rms, sharedB.Rms) < .001) throw new InvalidDataException("Both bounces are nearly silent.");
         var gainA = sharedA.Rms > .001 && sharedB.Rms > .001 ? Math.Min(1, sharedB.Rms / sharedA.Rms) : 1;
         var gainB = sharedA.Rms > .001 && sharedB.Rms > .001 ? Math.Min(1, sharedA.Rms / sharedB.Rms) : 1;
-        var stepFrames = (int)(a.Rate * .5);
+        var stepFrames = (int)(a.Rate * Window);
         var differences = new List<AudioDifference>();
         for (var position = 0; position + stepFrames / 2 < shared; position += stepFrames)
         {
@@ -175,13 +175,13 @@ public static class AudioModules
         for (var i = extra; i < data.Length; i++)
         {
             var time = (i - extra) / 24000.0;
-            var bar = (int)(time / .6);
+            var beat = (int)(time / .6);
             var local = time % .6;
-            var notes = bar % 8 < 4 ? 130.81 : 110.00;
-            var bass = 0.37 * Math.Sin(Math.PI * 2 * (49 * local + 3 * (1 - Math.Exp(-20 * local)))) * Math.Exp(-24 * local);
-            var kick = 0.11 * Math.Sin(Math.PI * 2 * notes * local) * Math.Exp(-8 * local);
-            var hat = alternate && bar >= 16 && bar < 24 ? 0.17 * Math.Sin(Math.PI * 2 * 1900 * local) * Math.Exp(-9 * local) : 0;
-            var level = alternate && bar >= 5 && bar < 8 ? .45 : alternate && bar >= 16 && bar < 24 ? 1.28 : 1.0;
+            var note = beat % 8 < 4 ? 130.81 : 110.00;
+            var kick = 0.37 * Math.Sin(Math.PI * 2 * (49 * local + 3 * (1 - Math.Exp(-20 * local)))) * Math.Exp(-24 * local);
+            var bass = 0.11 * Math.Sin(Math.PI * 2 * note * local) * Math.Exp(-8 * local);
+            var hat = alternate && beat >= 16 && beat < 24 ? 0.17 * Math.Sin(Math.PI * 2 * 1900 * local) * Math.Exp(-9 * local) : 0;
+            var level = alternate && beat >= 5 && beat < 8 ? .45 : alternate && beat >= 16 && beat < 24 ? 1.28 : 1.0;
             data[i] = (float)((bass + kick + hat) * level);
         }
         return new LoopAudio(24000, 1, data);

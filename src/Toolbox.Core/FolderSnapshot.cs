@@ -50,12 +50,12 @@ public static class FolderSnapshot
         foreach (var path in before.Keys.Union(now.Keys, StringComparer.Ordinal)
             .Order(StringComparer.Ordinal)) {
             before.TryGetValue(path, out var was);
-            now.TryGetValue(path, out var is_now);
-            if (was is null) changes.Add(new SnapshotChange("Added", path, null, is_now));
-            else if (is_now is null) changes.Add(new SnapshotChange("Removed", path, was, null));
-            else if (was.Bytes != is_now.Bytes || !was.Sha256.Equals(
-                is_now.Sha256, StringComparison.OrdinalIgnoreCase))
-                changes.Add(new SnapshotChange("Modified", path, was, is_now));
+            now.TryGetValue(path, out var current);
+            if (was is null) changes.Add(new SnapshotChange("Added", path, null, current));
+            else if (current is null) changes.Add(new SnapshotChange("Removed", path, was, null));
+            else if (was.Bytes != current.Bytes || !was.Sha256.Equals(
+                current.Sha256, StringComparison.OrdinalIgnoreCase))
+                changes.Add(new SnapshotChange("Modified", path, was, current));
         }
         var summary = changes.Count is 0 ? "No file changes."
             : $"{changes.Count(change => change.Kind == "Added")} added · "
