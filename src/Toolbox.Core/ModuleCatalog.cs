@@ -74,6 +74,8 @@ public sealed class ModuleCatalog(string modulesRoot, ECDsa publisher) {
 
     public void Rollback(string id) {
         if (!CanRollback(id)) throw new InvalidOperationException("This module has no earlier version to roll back to.");
+        if (Verify(ReadPackage(Path.Combine(Folder(id), Previous))).Requires.FirstOrDefault(required => Installed(required) is null) is { } missing)
+            throw new InvalidOperationException($"Install {missing} before rolling back this module.");
         File.Move(Path.Combine(Folder(id), Previous), Path.Combine(Folder(id), Current), overwrite: true);
     }
 
